@@ -34,7 +34,7 @@ namespace Buzzer.Service
                 if (_instance == null)
                 {
                     _instance = new QuizData();
-                     firebaseClient = new FirebaseClient("https://quiz-rtdb.example/");
+                     firebaseClient = new FirebaseClient(Environment.GetEnvironmentVariable("BUZZER_DATABASE_URL") ?? "https://quiz-rtdb.example/");
                 }
                 return _instance;
             }
@@ -69,9 +69,8 @@ namespace Buzzer.Service
         {
             try
             {
-                // Any exception, including a read that cannot parse as a string, is reported as
-                // the room not existing.
-                var game = await firebaseClient.Child(Instance.QuizCode).OnceSingleAsync<string>();
+                // Any exception is reported as the room not existing.
+                var game = await firebaseClient.Child(Instance.QuizCode).OnceSingleAsync<object>();
                 return game != null;
             }
             catch (Exception ex)

@@ -1,7 +1,5 @@
-using Buzzer.Interfaces;
 using Buzzer.Model;
 using Buzzer.Views;
-using CommunityToolkit.Maui.Core;
 
 namespace Buzzer.ViewModels
 {

@@ -58,12 +58,11 @@ public partial class QuizStartUI : ContentPage
             busyIndicator.IsRunning = true;
             await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("Status").PostAsync(new Model.QuizStatus { Status = "Started" });
             await Navigation.PushAsync(new QuizPage(BindingContext as Buzzer.ViewModels.MainViewModel));
-            // Reached only when both awaits succeed; on an exception the indicator stays running,
-            // which keeps the participant list disabled.
             busyIndicator.IsRunning = false;
         }
         catch(Exception ex) 
         {
+            busyIndicator.IsRunning = false;
             // Connection failures are recognised only by the inner exception's message: spaces are
             // removed and case is ignored, so "Connection Failure" and "connectionfailure" both
             // match. Any other error gets the generic alert.

@@ -1,0 +1,9 @@
+namespace Buzzer;
+
+public partial class AppShell : Shell
+{
+    public AppShell()
+    {
+        InitializeComponent();
+    }
+}

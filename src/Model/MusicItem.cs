@@ -1,0 +1,7 @@
+namespace Buzzer.Model
+{
+    public class MusicItem
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Buzzer.Model
+{
+    public class QuizStatus
+    {
+        public string Status { get; set; }
+    }
+}
