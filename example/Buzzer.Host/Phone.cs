@@ -169,6 +169,10 @@ public class Phone : IClipboard
 
     public T Invoke<T>(Func<T> func)
     {
+        if (!mainThread.IsDispatchRequired)
+        {
+            return func();
+        }
         var done = new TaskCompletionSource<T>();
         mainThread.Dispatch(() =>
         {

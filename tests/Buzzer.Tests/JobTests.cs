@@ -49,8 +49,7 @@ public class JobTests : IClassFixture<Database>
         Step<AdvancedModeOptions>("tap Advanced Mode");
         Step<CreateRoom>("tap Create Room");
         Assert.Same(viewModel, phone.CurrentPage.BindingContext);
-        Microsoft.Maui.Controls.Page createRoom = phone.CurrentPage;
-        phone.Invoke(() => createRoom.Navigation.PopAsync());
+        phone.Invoke(() => phone.CurrentPage.Navigation.PopAsync());
         Step<JoiningPage>("tap Join Room");
         Assert.Same(viewModel, phone.CurrentPage.BindingContext);
     }
