@@ -69,14 +69,14 @@ namespace Buzzer.Service
         {
             try
             {
-                // Any exception is reported as the room not existing.
+                // A failed read is passed on to the caller, not reported as the room not existing.
                 var game = await firebaseClient.Child(Instance.QuizCode).OnceSingleAsync<object>();
                 return game != null;
             }
             catch (Exception ex)
             {
 
-                return false;
+                throw;
             }
            
         }
@@ -91,7 +91,7 @@ namespace Buzzer.Service
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred: " + ex.Message);
-                return false;
+                throw;
             }
         }
     }

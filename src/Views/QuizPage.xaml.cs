@@ -45,7 +45,7 @@ public partial class QuizPage : ContentPage
     {
         QuizServiceProvider qp = new QuizServiceProvider();
         ShowLoadingIndicator = true;
-        subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("game").AsObservable<UserDetails>().Subscribe(async (d) =>
+        subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("game").AsObservable<UserDetails>().Subscribe((d) => MainThread.BeginInvokeOnMainThread(async () =>
         {
             try
             {
@@ -80,7 +80,7 @@ public partial class QuizPage : ContentPage
                 await DisplayAlert("Alert", ex.Message, "OK");
             }
 
-        });
+        }));
     }
 
     private async void btnReset_Clicked(object sender, EventArgs e)

@@ -36,7 +36,7 @@ public partial class QuizStartUI : ContentPage
       // again is added again, so the count can include duplicates.
       if (d.EventType == Firebase.Database.Streaming.FirebaseEventType.InsertOrUpdate && d.Object != null && d.Object.IsHost != true)
       {
-          (BindingContext as Buzzer.ViewModels.MainViewModel).Participants.Add(d.Object.CurrentUserName);
+          MainThread.BeginInvokeOnMainThread(() => (BindingContext as Buzzer.ViewModels.MainViewModel).Participants.Add(d.Object.CurrentUserName));
       }
   });
     }

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
 using Buzzer.Host;
 using Buzzer.Model;
@@ -80,11 +82,13 @@ public class JobTests : IClassFixture<Database>
     public async Task WaitingRoomListsAndCountsJoiningParticipantsButNotTheHost()
     {
         string code = CreateRoomAsHost();
+        var onMainThread = Changes(((MainViewModel)phone.CurrentPage.BindingContext).Participants);
         await db.Child(code).Child("Participants").PostAsync(new QuizData { CurrentUserName = "Alice" });
         await db.Child(code).Child("Participants").PostAsync(new QuizData { CurrentUserName = "Friday Quiz", IsHost = true });
         await db.Child(code).Child("Participants").PostAsync(new QuizData { CurrentUserName = "Carol" });
         Until(() => Screen().Contains("- Carol"));
         Assert.Contains("\n2\nParticipants\n- Alice\n- Carol\n", Screen());
+        Assert.DoesNotContain(false, onMainThread);
     }
 
     [Fact]
@@ -127,7 +131,7 @@ public class JobTests : IClassFixture<Database>
     }
 
     [Fact]
-    public async Task JoinRefusesEmptyFieldsAndUnknownRooms()
+    public async Task JoinRefusesEmptyFieldsUnknownRoomsAndADatabaseThatDoesNotAnswer()
     {
         OpenJoiningPage();
         Do("type Name / Team = Alice", "tap Join Quiz Room");
@@ -138,6 +142,19 @@ public class JobTests : IClassFixture<Database>
         Until(() => Output().Contains("ALERT Warning: Given room doesn't exist"));
         Until(() => !Screen().Contains("disabled"));
         Assert.Null(await db.Child(code).OnceSingleAsync<object>());
+
+        FirebaseClient client = QuizServiceProvider.firebaseClient;
+        QuizServiceProvider.firebaseClient = new FirebaseClient("http://127.0.0.1:1");
+        try
+        {
+            Do("tap Join Quiz Room");
+            Until(() => Output().Contains("ALERT Error: There is a problem in joining the buzzer room."));
+        }
+        finally
+        {
+            QuizServiceProvider.firebaseClient = client;
+        }
+        Until(() => !Screen().Contains("disabled"));
     }
 
     [Fact]
@@ -179,10 +196,14 @@ public class JobTests : IClassFixture<Database>
     public async Task ScoreboardListsPressesEarliestFirstNumberedFromOne()
     {
         string code = HostQuizPage();
+        var viewModel = (MainViewModel)phone.CurrentPage.BindingContext;
+        var onMainThread = Changes(viewModel.BuzzerPressers);
+        viewModel.PropertyChanged += (_, _) => onMainThread.Enqueue(MainThread.IsMainThread);
         await Press(code, "Bob", "20261213100000500");
         await Press(code, "Alice", "20261213100000100");
         await Press(code, "Carol", "20261213100000900");
         Until(() => Screen().Contains("- 1  Alice  10:00:00.100\n- 2  Bob  10:00:00.500\n- 3  Carol  10:00:00.900\n"));
+        Assert.DoesNotContain(false, onMainThread);
     }
 
     [Fact]
@@ -346,6 +367,16 @@ public class JobTests : IClassFixture<Database>
         {
             return text.ToString();
         }
+    }
+
+    /// <summary>
+    /// Records, for each change of a bound list, whether it was made on the main thread.
+    /// </summary>
+    private static ConcurrentQueue<bool> Changes<T>(ObservableCollection<T> list)
+    {
+        var onMainThread = new ConcurrentQueue<bool>();
+        list.CollectionChanged += (_, _) => onMainThread.Enqueue(MainThread.IsMainThread);
+        return onMainThread;
     }
 
     private static bool Locked(object gate, Func<bool> condition)

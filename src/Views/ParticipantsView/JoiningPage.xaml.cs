@@ -94,6 +94,7 @@ public partial class JoiningPage : ContentPage
         }
         catch (Exception ex)
         {
+            loadingIndicator.IsRunning = false;
             // Connection failures are recognised by the inner message with spaces removed and case
             // ignored, e.g. "Connection Failure" becomes "CONNECTIONFAILURE".
             if (ex.InnerException?.Message?.Trim().Replace(" ", "").ToUpperInvariant().Contains("CONNECTIONFAILURE") == true)
