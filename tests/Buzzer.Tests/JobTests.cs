@@ -100,21 +100,15 @@ public class JobTests : IClassFixture<Database>
     }
 
     [Fact]
-    public async Task ADatabaseThatDoesNotAnswerFailsTheRoomAndLeavesStartQuizUsable()
+    public void ADatabaseThatDoesNotAnswerFailsTheRoomAndLeavesStartQuizUsable()
     {
         CreateRoomAsHost();
-        FirebaseClient client = QuizServiceProvider.firebaseClient;
-        QuizServiceProvider.firebaseClient = new FirebaseClient("http://127.0.0.1:1");
-        try
+        WhileTheDatabaseDoesNotAnswer(() =>
         {
-            Assert.False((await new QuizServiceProvider().CreateRoomInFireBase()).Result);
+            Assert.False(new QuizServiceProvider().CreateRoomInFireBase().GetAwaiter().GetResult().Result);
             Do("tap Start Quiz");
             Until(() => Output().Contains("ALERT Error: There is a problem in starting buzzer room."));
-        }
-        finally
-        {
-            QuizServiceProvider.firebaseClient = client;
-        }
+        });
         Assert.DoesNotContain("(busy)", Screen());
         Assert.IsType<QuizStartUI>(phone.CurrentPage);
     }
@@ -143,17 +137,11 @@ public class JobTests : IClassFixture<Database>
         Until(() => !Screen().Contains("disabled"));
         Assert.Null(await db.Child(code).OnceSingleAsync<object>());
 
-        FirebaseClient client = QuizServiceProvider.firebaseClient;
-        QuizServiceProvider.firebaseClient = new FirebaseClient("http://127.0.0.1:1");
-        try
+        WhileTheDatabaseDoesNotAnswer(() =>
         {
             Do("tap Join Quiz Room");
             Until(() => Output().Contains("ALERT Error: There is a problem in joining the buzzer room."));
-        }
-        finally
-        {
-            QuizServiceProvider.firebaseClient = client;
-        }
+        });
         Until(() => !Screen().Contains("disabled"));
     }
 
@@ -366,6 +354,23 @@ public class JobTests : IClassFixture<Database>
         lock (output)
         {
             return text.ToString();
+        }
+    }
+
+    /// <summary>
+    /// Runs the steps while the app's database client points at a port where nothing answers.
+    /// </summary>
+    private static void WhileTheDatabaseDoesNotAnswer(Action steps)
+    {
+        FirebaseClient client = QuizServiceProvider.firebaseClient;
+        QuizServiceProvider.firebaseClient = new FirebaseClient("http://127.0.0.1:1");
+        try
+        {
+            steps();
+        }
+        finally
+        {
+            QuizServiceProvider.firebaseClient = client;
         }
     }
 
