@@ -35,7 +35,7 @@ public partial class MainPage : ContentPage
             // Locked until the host resets the room.
             await SetBuzzerState(false);
             QuizData quizData = QuizServiceProvider.Instance;
-            await QuizServiceProvider.firebaseClient.Child(quizData.QuizCode).Child(QuizServiceProvider.RoomKey)
+            await QuizServiceProvider.firebaseClient.Child(quizData.QuizCode).Child(QuizServiceProvider.GameKey)
                 .PostAsync(new UserDetails { UserName = quizData.CurrentUserName, BuzzerTime = pressTime.ToString(QuizServiceProvider.DateFormat) });
         }
         catch (Exception ex)

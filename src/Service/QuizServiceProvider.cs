@@ -16,7 +16,7 @@ namespace Buzzer.Service
         public const string QuizStarted = "Started";
         public const string Stopped = "Stopped";
         public const string Resetted = "Reset";
-        public const string RoomKey = "game";
+        public const string GameKey = "game";
         public const string statusKey = "Status";
         public const string ParticipantKey = "Participants";
         public static FirebaseClient firebaseClient;

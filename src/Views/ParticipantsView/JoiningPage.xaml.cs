@@ -10,7 +10,7 @@ namespace Buzzer.Views.ParticipantsView;
 
 public partial class JoiningPage : ContentPage
 {
-    private QuizData provider;
+    private QuizData quizData;
     IDisposable? subscription;
     public JoiningPage( MainViewModel vm)
     {
@@ -19,7 +19,7 @@ public partial class JoiningPage : ContentPage
         BindingContext = vm;
         // The constructor result is discarded; only the shared Instance is kept.
         new QuizServiceProvider();
-            provider = QuizServiceProvider.Instance;
+            quizData = QuizServiceProvider.Instance;
         
         
     }
@@ -42,8 +42,8 @@ public partial class JoiningPage : ContentPage
                     // button, which blocks repeat taps.
                     loadingIndicator.IsRunning = true;
                     loadingLabel.Text = "Joining into room";
-                    provider.CurrentUserName = vm.Name;
-                    provider.QuizCode = vm.QuizCode;
+                    quizData.CurrentUserName = vm.Name;
+                    quizData.QuizCode = vm.QuizCode;
 
                     var isValid = await QuizServiceProvider.CheckIfKeyExists(vm.QuizCode);
                     if (isValid)
