@@ -46,7 +46,7 @@ public partial class CreateRoom : ContentPage
 			quizData.CurrentUserName = vmMainPage.Name;
 			quizData.QuizCode = vmMainPage.QuizCode;
 			quizData.IsHost = true;
-			quizData.CreatedTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+			quizData.CreatedTime = DateTime.Now.ToString(QuizServiceProvider.LogDateFormat);
 			var timeZoneInfo = TimeZoneInfo.Local;
 			string timeZoneDescription = timeZoneInfo.DisplayName; 
 			quizData.TimeZone = timeZoneDescription;

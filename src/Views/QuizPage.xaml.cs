@@ -45,7 +45,7 @@ public partial class QuizPage : ContentPage
     {
         QuizServiceProvider qp = new QuizServiceProvider();
         ShowLoadingIndicator = true;
-        subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("game").AsObservable<UserDetails>().Subscribe((d) => MainThread.BeginInvokeOnMainThread(async () =>
+        subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.GameKey).AsObservable<UserDetails>().Subscribe((d) => MainThread.BeginInvokeOnMainThread(async () =>
         {
             try
             {
@@ -89,14 +89,14 @@ public partial class QuizPage : ContentPage
         {
             // Deleting "game" first clears every press on the server. The local list is emptied
             // afterwards, so if the delete fails the host still sees the old presses.
-            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("game").DeleteAsync();
+            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.GameKey).DeleteAsync();
             ViewModel.BuzzerPressers.Clear();
 
             QuizStatus quizStatus = new QuizStatus();
-            quizStatus.Status = "Reset";
+            quizStatus.Status = QuizServiceProvider.Resetted;
             // PostAsync adds a new child under "Status" on every call rather than overwriting one
             // value.
-            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("Status").PostAsync(quizStatus, true);
+            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.statusKey).PostAsync(quizStatus, true);
 
             // The waiting view comes back until the next press arrives through the subscription.
             this.ShowLoadingIndicator = true;
@@ -143,10 +143,10 @@ public partial class QuizPage : ContentPage
 
             
             QuizStatus quizStatus = new QuizStatus();
-            quizStatus.Status = "Stopped";
+            quizStatus.Status = QuizServiceProvider.Stopped;
             // "Stopped" is posted before the room is deleted. Reversing the order would write the
             // status back into a room that was just removed.
-            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("Status").PostAsync(quizStatus, true);
+            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.statusKey).PostAsync(quizStatus, true);
             await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).DeleteAsync();
 
             MainPage mainPage = new MainPage();

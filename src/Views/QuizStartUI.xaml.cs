@@ -28,7 +28,7 @@ public partial class QuizStartUI : ContentPage
     {
         new QuizServiceProvider();
         subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode)
-   .Child("Participants")
+   .Child(QuizServiceProvider.ParticipantKey)
    .AsObservable<Model.QuizData>()
   .Subscribe(d =>
   {
@@ -56,7 +56,7 @@ public partial class QuizStartUI : ContentPage
         try
         {
             busyIndicator.IsRunning = true;
-            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child("Status").PostAsync(new Model.QuizStatus { Status = "Started" });
+            await QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.statusKey).PostAsync(new Model.QuizStatus { Status = QuizServiceProvider.QuizStarted });
             await Navigation.PushAsync(new QuizPage(BindingContext as Buzzer.ViewModels.MainViewModel));
             busyIndicator.IsRunning = false;
         }

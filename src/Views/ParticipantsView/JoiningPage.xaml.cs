@@ -54,18 +54,18 @@ public partial class JoiningPage : ContentPage
                             CurrentUserName = vm.Name
                             
                         };
-                        await QuizServiceProvider.firebaseClient.Child(vm.QuizCode).Child("Participants").PostAsync(data);
+                        await QuizServiceProvider.firebaseClient.Child(vm.QuizCode).Child(QuizServiceProvider.ParticipantKey).PostAsync(data);
 
                         // The status stream is read from Instance.QuizCode, which was set from
                         // vm.QuizCode above, so both point at the same room.
                         subscription = QuizServiceProvider.firebaseClient
-                .Child(QuizServiceProvider.Instance.QuizCode).Child("Status")
+                .Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.statusKey)
                 .AsObservable<QuizStatus>()
                 .Subscribe(d =>
                 {
                     // Only an InsertOrUpdate whose Status equals "Started" opens play; deletes and
                     // other values leave the participant waiting.
-                    if (d.EventType == Firebase.Database.Streaming.FirebaseEventType.InsertOrUpdate && d.Object != null && d.Object.Status.Equals("Started"))
+                    if (d.EventType == Firebase.Database.Streaming.FirebaseEventType.InsertOrUpdate && d.Object != null && d.Object.Status.Equals(QuizServiceProvider.QuizStarted))
                     {
                         // The stream callback can run off the UI thread, so label and navigation
                         // changes are marshalled to the main thread.

@@ -54,7 +54,7 @@ public partial class QuizPlay : ContentPage
         // and "Reset" re-enables this page's buzzer. Events other than InsertOrUpdate are ignored.
         subscription = QuizServiceProvider.firebaseClient
                 .Child(QuizServiceProvider.Instance.QuizCode)
-                .Child("Status")
+                .Child(QuizServiceProvider.statusKey)
                 .AsObservable<QuizStatus>()
                 .Subscribe(d =>
                 {
@@ -62,7 +62,7 @@ public partial class QuizPlay : ContentPage
                     {
                         if (d.Object != null)
                         {
-                            if (d.Object.Status.Equals("Stopped"))
+                            if (d.Object.Status.Equals(QuizServiceProvider.Stopped))
                             {
                                 // Firebase callbacks arrive off the UI thread, so alerts, label
                                 // changes and navigation are marshalled to the main thread.
@@ -74,7 +74,7 @@ public partial class QuizPlay : ContentPage
                                     await Navigation.PushAsync(mainPage);
                                 });
                             } 
-                            if (d.Object.Status.Equals("Reset"))
+                            if (d.Object.Status.Equals(QuizServiceProvider.Resetted))
                             {
                                 MainThread.BeginInvokeOnMainThread(async () => {
                                     // Resets through buzzerView, because its Content was moved
