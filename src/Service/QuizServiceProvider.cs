@@ -47,7 +47,7 @@ namespace Buzzer.Service
             {
                 // PostAsync adds a new child under the quiz code node, so calling this twice
                 // stores two copies of the room.
-                var dinos = await firebaseClient
+                await firebaseClient
                   .Child(Instance.QuizCode)
                   .PostAsync(Instance, true);
                 result.Result = true;

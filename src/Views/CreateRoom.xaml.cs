@@ -47,9 +47,7 @@ public partial class CreateRoom : ContentPage
 			quizData.QuizCode = vmMainPage.QuizCode;
 			quizData.IsHost = true;
 			quizData.CreatedTime = DateTime.Now.ToString(QuizServiceProvider.LogDateFormat);
-			var timeZoneInfo = TimeZoneInfo.Local;
-			string timeZoneDescription = timeZoneInfo.DisplayName; 
-			quizData.TimeZone = timeZoneDescription;
+			quizData.TimeZone = TimeZoneInfo.Local.DisplayName;
         }
 
 		busyIndicator.IsRunning = true;

@@ -43,7 +43,6 @@ public partial class QuizPage : ContentPage
     /// </summary>
     private void QuizPage_Loaded(object sender, EventArgs e)
     {
-        QuizServiceProvider qp = new QuizServiceProvider();
         ShowLoadingIndicator = true;
         subscription = QuizServiceProvider.firebaseClient.Child(QuizServiceProvider.Instance.QuizCode).Child(QuizServiceProvider.GameKey).AsObservable<UserDetails>().Subscribe((d) => MainThread.BeginInvokeOnMainThread(async () =>
         {

@@ -29,19 +29,18 @@ public partial class QuizPlay : ContentPage
         // The short delay lets the loading indicator render before the heavier setup runs.
         await Task.Delay(100);
         BindingContext = vm;
-        var viewModel = BindingContext as MainViewModel;
-        viewModel.IsAdvancedMode = true;
-        viewModel.InitializeMusicCollections();
+        vm.IsAdvancedMode = true;
+        vm.InitializeMusicCollections();
         // Keeps an existing selection and falls back to the first buzzer only when none is set;
         // with an empty collection it stays null.
-        if (viewModel.CurrentItem == null)
+        if (vm.CurrentItem == null)
         {
-            viewModel.CurrentItem = viewModel.BuzzerCollection.FirstOrDefault();
+            vm.CurrentItem = vm.BuzzerCollection.FirstOrDefault();
         }
 
         MainPage buzzerView = new MainPage
         {
-            BindingContext = viewModel
+            BindingContext = vm
         };
         // Only the Content of a MainPage built on the same view model is hosted here, so buzzer
         // bindings resolve to this page's MainViewModel.
