@@ -67,18 +67,9 @@ namespace Buzzer.Service
         }
         public async Task<bool> IsRoomExist()
         {
-            try
-            {
-                // A failed read is passed on to the caller, not reported as the room not existing.
-                var game = await firebaseClient.Child(Instance.QuizCode).OnceSingleAsync<object>();
-                return game != null;
-            }
-            catch (Exception ex)
-            {
-
-                throw;
-            }
-           
+            // A failed read is passed on to the caller, not reported as the room not existing.
+            var game = await firebaseClient.Child(Instance.QuizCode).OnceSingleAsync<object>();
+            return game != null;
         }
         public static async Task<bool> CheckIfKeyExists(string roomCode)
         {

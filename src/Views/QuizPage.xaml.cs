@@ -67,10 +67,7 @@ public partial class QuizPage : ContentPage
 
                         // The loading view hides only once the first non-null press arrives. Until
                         // then the empty scoreboard stays hidden.
-                        MainThread.BeginInvokeOnMainThread(async () =>
-                        {
-                            ShowLoadingIndicator = false;
-                        });
+                        ShowLoadingIndicator = false;
                     }
                 }
             }
